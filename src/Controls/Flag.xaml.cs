@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media;
 
 namespace VpnApp.Controls;
 
@@ -40,10 +41,10 @@ public partial class Flag : UserControl
     /// </summary>
     private void Apply()
     {
-        // Only Root is resized; the ellipse clip in markup keeps its fixed 20px radius centred at
-        // 20,20.
+        // The circular clip follows the size, centred in Root.
         Root.Width = Size;
         Root.Height = Size;
+        Root.Clip = new EllipseGeometry(new Point(Size / 2, Size / 2), Size / 2, Size / 2);
         EmojiText.FontSize = Size * 0.55;
         EmojiText.Text = Emoji;
     }

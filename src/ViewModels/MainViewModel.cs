@@ -377,6 +377,8 @@ public class MainViewModel : INotifyPropertyChanged
             SelectedServer = servers.FirstOrDefault();
             CurrentView = "Connection";
             _ = ProbeAllServerPingsAsync();
+            if (AutoConnect)
+                _ = ConnectAsync();
         }
         catch (Exception ex)
         {
@@ -510,6 +512,7 @@ public class MainViewModel : INotifyPropertyChanged
 
     private async Task DisconnectAsync()
     {
+        ConnectionState = "Disconnecting...";
         var serverId = SelectedServer?.Id ?? "";
         // The kill switch is lifted before the tunnel is removed, and each step swallows its own
         // failure, so the UI always resets to "Disconnected" even if the tunnel or the API call
@@ -594,8 +597,8 @@ public class MainViewModel : INotifyPropertyChanged
                     RxDisplay = FormatBytes(rx);
                     TxDisplay = FormatBytes(tx);
                     var elapsed = DateTime.UtcNow - _connectedSince;
-                    // The "hh" format wraps after 24 h, because the days part is not shown.
-                    ConnectedTime = elapsed.ToString(@"hh\:mm\:ss");
+                    // Total hours, so a connection past 24 h keeps counting up.
+                    ConnectedTime = $"{(int)elapsed.TotalHours:00}:{elapsed:mm\\:ss}";
                 });
             }
             catch { }
@@ -613,18 +616,22 @@ public class MainViewModel : INotifyPropertyChanged
     private void StartPingRefresh()
     {
         _pingRefreshTimer = new System.Timers.Timer(10000);
-        // Async void handler: an exception after the await is not caught here. The endpoint is
-        // re-read on each tick, every 10 s.
+        // Async void handler, so every failure is caught here, as in the stats handler. The
+        // endpoint is re-read on each tick, every 10 s.
         _pingRefreshTimer.Elapsed += async (_, _) =>
         {
-            if (SelectedServer is null) return;
-            var ms = await PingProbe.ProbeEndpointAsync(SelectedServer.ServerEndpoint, 1500);
-            Application.Current?.Dispatcher.Invoke(() =>
+            try
             {
-                PingDisplay = ms.HasValue ? $"{ms.Value} ms" : "—";
-                var item = Servers.FirstOrDefault(s => s.Id == SelectedServer.Id);
-                if (item is not null) item.Ping = ms;
-            });
+                if (SelectedServer is null) return;
+                var ms = await PingProbe.ProbeEndpointAsync(SelectedServer.ServerEndpoint, 1500);
+                Application.Current?.Dispatcher.Invoke(() =>
+                {
+                    PingDisplay = ms.HasValue ? $"{ms.Value} ms" : "—";
+                    var item = Servers.FirstOrDefault(s => s.Id == SelectedServer.Id);
+                    if (item is not null) item.Ping = ms;
+                });
+            }
+            catch { }
         };
         _pingRefreshTimer.Start();
     }

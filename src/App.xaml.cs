@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace VpnApp;
+
+public partial class App : Application
+{
+}
