@@ -1,3 +1,4 @@
+using System.Runtime.Versioning;
 using Microsoft.Win32;
 
 namespace VpnApp.Services;
@@ -5,6 +6,7 @@ namespace VpnApp.Services;
 /// <summary>
 /// Launch at startup: the app's path as a value under the current user's Run key. Windows only.
 /// </summary>
+[SupportedOSPlatform("windows")]
 public static class StartupService
 {
     private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
