@@ -10,7 +10,7 @@ namespace VpnApp.Tests;
 /// </summary>
 internal static class TestEnvironment
 {
-    public static readonly string Root = Directory.CreateTempSubdirectory("vpnapp-tests-").FullName;
+    private static readonly string Root = Directory.CreateTempSubdirectory("vpnapp-tests-").FullName;
     private static readonly string NetshLog = Path.Combine(Root, "netsh.log");
 
     [ModuleInitializer]

@@ -56,7 +56,7 @@ public class TunnelServiceTests
     public void BuildConfigurationWritesTheDriverLayout()
     {
         var (ptr, size) = WireGuardNative.BuildConfiguration(PrivateKey, PublicKey, ServerKey,
-            IPEndPoint.Parse("127.0.0.1:51820"), [(IPAddress.Any, 0), (IPAddress.IPv6Any, 0)]);
+            Endpoint, [(IPAddress.Any, 0), (IPAddress.IPv6Any, 0)]);
         try
         {
             Assert.Equal(264u, size);
