@@ -313,17 +313,16 @@ public class MainViewModel : INotifyPropertyChanged
             {
                 var newServer = item.Server;
                 // Reselecting the current server is ignored unless disconnected. Switching while
-                // connected reconnects to the new server, in that order, because ConnectAsync
-                // reads SelectedServer.
+                // connected disconnects from the old server before selecting the new one and
+                // connecting to it, because DisconnectAsync and ConnectAsync read SelectedServer.
                 if (newServer is null || newServer.Id == SelectedServer?.Id && ConnectionState != "Disconnected")
                     return;
                 var wasConnected = ConnectionState == "Connected";
+                if (wasConnected)
+                    await DisconnectAsync();
                 SelectedServer = newServer;
                 if (wasConnected)
-                {
-                    await DisconnectAsync();
                     await ConnectAsync();
-                }
             }
             else if (server is ServerInfo s)
             {
@@ -332,12 +331,11 @@ public class MainViewModel : INotifyPropertyChanged
                     return;
 
                 var wasConnected = ConnectionState == "Connected";
+                if (wasConnected)
+                    await DisconnectAsync();
                 SelectedServer = newServer;
                 if (wasConnected)
-                {
-                    await DisconnectAsync();
                     await ConnectAsync();
-                }
             }
         });
         // Switching servers from the connection view is allowed only while fully disconnected.
@@ -622,12 +620,14 @@ public class MainViewModel : INotifyPropertyChanged
         {
             try
             {
-                if (SelectedServer is null) return;
-                var ms = await PingProbe.ProbeEndpointAsync(SelectedServer.ServerEndpoint, 1500);
+                // Read once, as Logout may clear SelectedServer while the probe is awaited.
+                var server = SelectedServer;
+                if (server is null) return;
+                var ms = await PingProbe.ProbeEndpointAsync(server.ServerEndpoint, 1500);
                 Application.Current?.Dispatcher.Invoke(() =>
                 {
                     PingDisplay = ms.HasValue ? $"{ms.Value} ms" : "—";
-                    var item = Servers.FirstOrDefault(s => s.Id == SelectedServer.Id);
+                    var item = Servers.FirstOrDefault(s => s.Id == server.Id);
                     if (item is not null) item.Ping = ms;
                 });
             }
