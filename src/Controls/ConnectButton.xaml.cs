@@ -43,15 +43,15 @@ public partial class ConnectButton : UserControl
     /// Looks up the control's own resources first, then the application's; a missing key yields a
     /// transparent brush rather than null.
     /// </summary>
-    private Brush B(string key) =>
+    private Brush FindBrush(string key) =>
         (TryFindResource(key) ?? Application.Current?.TryFindResource(key)) as Brush ?? Brushes.Transparent;
 
     private void Apply()
     {
-        var teal = B("TealBrush");
-        var tealDeep = B("TealDeepBrush");
-        var ink = B("InkBrush");
-        var muted = B("MutedBrush");
+        var teal = FindBrush("TealBrush");
+        var tealDeep = FindBrush("TealDeepBrush");
+        var ink = FindBrush("InkBrush");
+        var muted = FindBrush("MutedBrush");
 
         // Any running pulse is stopped first, so leaving "Connected" ends the animation and
         // re-entering it never stacks a second storyboard.

@@ -26,15 +26,15 @@ public partial class PingBadge : UserControl
     private static void OnPingChanged(DependencyObject d, DependencyPropertyChangedEventArgs e) =>
         (d as PingBadge)?.Apply();
 
-    private Brush B(string key) =>
+    private Brush FindBrush(string key) =>
         (TryFindResource(key) ?? Application.Current?.TryFindResource(key)) as Brush ?? Brushes.Transparent;
 
     private void Apply()
     {
-        var ok = B("OkBrush");
-        var warn = B("WarnBrush");
-        var danger = B("DangerBrush");
-        var faint = B("MutedSoftBrush");
+        var ok = FindBrush("OkBrush");
+        var warn = FindBrush("WarnBrush");
+        var danger = FindBrush("DangerBrush");
+        var faint = FindBrush("MutedSoftBrush");
 
         var ping = PingMs;
         // Zero or negative ping is treated as no reading: a dash and all bars faint.

@@ -28,7 +28,7 @@ public partial class Sidebar : UserControl
     private static void OnActiveTabChanged(DependencyObject d, DependencyPropertyChangedEventArgs e) =>
         (d as Sidebar)?.UpdateActive();
 
-    private Brush B(string key) =>
+    private Brush FindBrush(string key) =>
         (TryFindResource(key) ?? Application.Current?.TryFindResource(key)) as Brush ?? Brushes.Transparent;
 
     /// <summary>
@@ -37,9 +37,9 @@ public partial class Sidebar : UserControl
     /// </summary>
     private void UpdateActive()
     {
-        var tealSoft = B("TealSoftBrush");
-        var tealDeep = B("TealDeepBrush");
-        var ink2 = B("Ink2Brush");
+        var tealSoft = FindBrush("TealSoftBrush");
+        var tealDeep = FindBrush("TealDeepBrush");
+        var ink2 = FindBrush("Ink2Brush");
         var transparent = Brushes.Transparent;
 
         var isHome = ActiveTab == "Home";

@@ -32,7 +32,7 @@ public partial class StatusPill : UserControl
         (d as StatusPill)?.Apply();
     }
 
-    private Brush B(string key) =>
+    private Brush FindBrush(string key) =>
         (TryFindResource(key) ?? Application.Current?.TryFindResource(key)) as Brush ?? Brushes.Transparent;
 
     /// <summary>
@@ -41,11 +41,11 @@ public partial class StatusPill : UserControl
     /// </summary>
     private void Apply()
     {
-        var teal = B("TealBrush");
-        var tealDeep = B("TealDeepBrush");
-        var tealFaint = B("TealFaintBrush");
-        var muted = B("MutedBrush");
-        var line = B("LineBrush");
+        var teal = FindBrush("TealBrush");
+        var tealDeep = FindBrush("TealDeepBrush");
+        var tealFaint = FindBrush("TealFaintBrush");
+        var muted = FindBrush("MutedBrush");
+        var line = FindBrush("LineBrush");
         // A fixed white brush is used here rather than a resource lookup, so theme changes do not
         // recolour the neutral pill.
         var white = Brushes.White;

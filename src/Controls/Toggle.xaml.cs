@@ -33,13 +33,13 @@ public partial class Toggle : UserControl
     private static void OnIsOnChanged(DependencyObject d, DependencyPropertyChangedEventArgs e) =>
         (d as Toggle)?.Apply();
 
-    private Brush B(string key) =>
+    private Brush FindBrush(string key) =>
         (TryFindResource(key) ?? Application.Current?.TryFindResource(key)) as Brush ?? Brushes.Transparent;
 
     private void Apply()
     {
-        var teal = B("TealBrush");
-        var line = B("LineBrush");
+        var teal = FindBrush("TealBrush");
+        var line = FindBrush("LineBrush");
 
         // Knob sits 2px in from whichever end is active; a 20px knob in a 44px track leaves it 2px
         // clear of the edge on both sides.
