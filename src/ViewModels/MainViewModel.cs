@@ -324,9 +324,8 @@ public class MainViewModel : INotifyPropertyChanged
                 if (wasConnected)
                     await ConnectAsync();
             }
-            else if (server is ServerInfo s)
+            else if (server is ServerInfo newServer)
             {
-                var newServer = s;
                 if (newServer is null || newServer.Id == SelectedServer?.Id && ConnectionState != "Disconnected")
                     return;
 
