@@ -100,7 +100,7 @@ public class TunnelService
     }
 
     /// <summary>Appends a timestamped line to tunnel.log in the app's data folder.</summary>
-    public static void LogPublic(string message)
+    public static void Log(string message)
     {
         lock (LogLock)
         {

@@ -425,10 +425,10 @@ public class MainViewModel : INotifyPropertyChanged
         try
         {
             var sw = System.Diagnostics.Stopwatch.StartNew();
-            TunnelService.LogPublic("=== ConnectAsync start ===");
+            TunnelService.Log("=== ConnectAsync start ===");
 
             var response = await _api.ConnectAsync(_keys.PublicKeyBase64, SelectedServer.Id);
-            TunnelService.LogPublic($"  API call done: {sw.ElapsedMilliseconds}ms");
+            TunnelService.Log($"  API call done: {sw.ElapsedMilliseconds}ms");
 
             // Parse IP:port
             var endpointStr = response.ServerEndpoint;
@@ -459,14 +459,14 @@ public class MainViewModel : INotifyPropertyChanged
             _activeVpnHost = endpoint.Address.ToString();
             _activeVpnPort = endpoint.Port;
 
-            TunnelService.LogPublic("  Verifying tunnel via 4.ifconfig.co...");
+            TunnelService.Log("  Verifying tunnel via 4.ifconfig.co...");
             // The tunnel counts as connected only once a request through it returns an IP. If all
             // five attempts fail, the tunnel is torn down and the host fields are cleared, so the
             // kill switch and the polling timers never start.
             var verifiedIp = await VerifyTunnelAsync();
             if (verifiedIp is null)
             {
-                TunnelService.LogPublic("  Verification FAILED — tearing tunnel down.");
+                TunnelService.Log("  Verification FAILED — tearing tunnel down.");
                 try { await Task.Run(() => _tunnel.Disconnect()); } catch { }
                 _activeVpnHost = null;
                 _activeVpnPort = 0;
@@ -475,7 +475,7 @@ public class MainViewModel : INotifyPropertyChanged
                 return;
             }
             PublicIp = verifiedIp;
-            TunnelService.LogPublic($"  Verified: public IP = {verifiedIp}, total: {sw.ElapsedMilliseconds}ms");
+            TunnelService.Log($"  Verified: public IP = {verifiedIp}, total: {sw.ElapsedMilliseconds}ms");
 
             var selectedItem = Servers.FirstOrDefault(s => s.Id == SelectedServer.Id);
             var pingMs = selectedItem?.Ping;
@@ -491,7 +491,7 @@ public class MainViewModel : INotifyPropertyChanged
             if (KillSwitch)
             {
                 try { KillSwitchService.Activate(_activeVpnHost, _activeVpnPort, TunnelAdapterName); }
-                catch (Exception ksEx) { TunnelService.LogPublic("  KillSwitch activate failed: " + ksEx.Message); }
+                catch (Exception ksEx) { TunnelService.Log("  KillSwitch activate failed: " + ksEx.Message); }
             }
             StartStatsPolling();
             StartPingRefresh();
