@@ -326,7 +326,7 @@ public class MainViewModel : INotifyPropertyChanged
             }
             else if (server is ServerInfo newServer)
             {
-                if (newServer is null || newServer.Id == SelectedServer?.Id && ConnectionState != "Disconnected")
+                if (newServer.Id == SelectedServer?.Id && ConnectionState != "Disconnected")
                     return;
 
                 var wasConnected = ConnectionState == "Connected";
